@@ -1,5 +1,5 @@
 /*
- * Reads the release manifest from a fixed base address and checks its size, media type and fields.
+ * Reads the release manifest from the base address (HW_UPDATE_BASE_URL, else a fixed one) and checks its size, media type and fields.
  * It then turns the manifest into an UpdateRelease whose setup and package addresses must exactly
  * match addresses built from the version. DownloadPackageAsync streams the package into an
  * existing file and enforces the manifest's byte count and SHA-256. Both network methods use
@@ -41,7 +41,10 @@ namespace HWActionGroupUpdateChecker {
  }
 
  static class UpdateFeed {
-  const string BaseUrl="https://updates.example/updates/hw-action-group/";
+  /// <summary>
+  /// HW_UPDATE_BASE_URL, when set, points the feed at another server, such as the stand-in under stubs/update-server.
+  /// </summary>
+  static readonly string BaseUrl=Environment.GetEnvironmentVariable("HW_UPDATE_BASE_URL") ?? "https://updates.example/updates/hw-action-group/";
   /// <summary>
   /// This 16 KiB limit caps the Content-Length header, the bytes actually read and the serializer's
   /// MaxJsonLength.

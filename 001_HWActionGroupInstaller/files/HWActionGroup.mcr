@@ -1,0 +1,1 @@
+-- Placeholder for the real HWActionGroup.mcr (the macro script), which ships with the tool set and is not in this repository.
