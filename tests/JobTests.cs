@@ -87,11 +87,12 @@ namespace HWActionGroup.Tests
             var timer = new Timer { Interval = 100 };
             timer.Tick += delegate
             {
-                if (owner.IsDisposed) timer.Stop();
-                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f != owner && f.Visible && !owner.IsDisposed && f.Owner == owner).ToArray())
+                if (owner != null && owner.IsDisposed) timer.Stop();
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Visible && (owner == null ? f.GetType().Name.Contains("MessageBox") : !owner.IsDisposed && f.Owner == owner)).ToArray())
                 {
                     seen.Add(dialog.Text);
                     dialog.DialogResult = answer;
+                    if (owner == null) timer.Stop();
                 }
             };
             timer.Start();
