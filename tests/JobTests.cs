@@ -42,7 +42,8 @@ namespace HWActionGroup.Tests
             Environment.SetEnvironmentVariable("HW_UPDATE_BASE_URL", "http://127.0.0.1:" + port + "/");
             var script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "update-server", "server.py"));
             server = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" " + port + " \"" + Releases + "\"") { UseShellExecute = false });
-            AppDomain.CurrentDomain.ProcessExit += delegate { try { server.Kill(); } catch (InvalidOperationException) { } };
+            // The xunit console runs the tests in their own AppDomain, which is unloaded at the end.
+            AppDomain.CurrentDomain.DomainUnload += delegate { try { server.Kill(); } catch (InvalidOperationException) { } };
             for (var i = 0; i < 50; i++)
             {
                 try { using (new TcpClient("127.0.0.1", port)) return; }
