@@ -106,5 +106,23 @@ namespace HWActionGroup.Tests
             World.Main();
             Assert.Equal("会玩动作组 · 更新", seen.Single());
         }
+        [Fact]
+        public void ManifestRulesRejectBadVersionsAddressesAndHashes()
+        {
+            World.Serve(new Dictionary<string, byte[]>());
+            var baseUrl = Environment.GetEnvironmentVariable("HW_UPDATE_BASE_URL");
+            var hash = new string('a', 64);
+            Func<string, string, string, string> manifest = (version, download, packageUrl) =>
+                "{\"version\":\"" + version + "\",\"downloadUrl\":\"" + download + "\",\"sha256\":\"" + hash + "\",\"sizeBytes\":5" +
+                (packageUrl == null ? "" : ",\"updatePackage\":{\"url\":\"" + packageUrl + "\",\"sha256\":\"" + hash + "\",\"sizeBytes\":5}") + "}";
+            var setup = baseUrl + "releases/hw-action-group-1.85-setup.exe";
+            var package = baseUrl + "releases/hw-action-group-1.85-update.zip";
+            Assert.Equal(package, UpdateFeed.ParseManifest(manifest("1.85", setup, package)).Package.Url);
+            Assert.Throws<InvalidDataException>(() => UpdateFeed.ParseManifest(manifest("1.8", setup, null)));
+            Assert.Throws<InvalidDataException>(() => UpdateFeed.ParseManifest(manifest("1.85", "http://elsewhere.invalid/x.exe", null)));
+            Assert.Throws<InvalidDataException>(() => UpdateFeed.ParseManifest(manifest("1.85", setup, "http://elsewhere.invalid/x.zip")));
+            hash = "xyz";
+            Assert.Throws<InvalidDataException>(() => UpdateFeed.ParseManifest(manifest("1.85", setup, null)));
+        }
     }
 }
