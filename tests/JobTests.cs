@@ -1,4 +1,3 @@
-extern alias Installer;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -7,12 +6,9 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Text;
 using System.Windows.Forms;
 using HWActionGroupUpdateChecker;
 using Xunit;
-using InstallerForm = Installer::HWActionGroupInstaller.InstallerForm;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -125,10 +121,9 @@ namespace HWActionGroup.Tests
             }
         }
 
-        internal static int Main(params string[] args)
+        internal static void Main(params string[] args)
         {
             typeof(UpdateForm).Assembly.EntryPoint.Invoke(null, new object[] { args });
-            return 0;
         }
     }
 }
