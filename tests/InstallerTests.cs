@@ -1,7 +1,11 @@
 extern alias Installer;
+using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
+using Mono.Cecil;
 using Xunit;
 using InstallerForm = Installer::HWActionGroupInstaller.InstallerForm;
 
@@ -9,9 +13,8 @@ namespace HWActionGroup.Tests
 {
     public class InstallerTests
     {
-        private static InstallerForm Open(params string[] checkedVersions)
+        private static Form Open(Form form, params string[] checkedVersions)
         {
-            var form = new InstallerForm();
             form.Show();
             foreach (var box in World.All(form).OfType<CheckBox>().Where(b => b.Text.StartsWith("3ds Max ")))
                 box.Checked = checkedVersions.Contains(box.Text.Substring(8));
@@ -26,7 +29,7 @@ namespace HWActionGroup.Tests
         [Fact]
         public void OpeningListsTheVersionsFoundInTheUserFolders()
         {
-            using (var form = Open())
+            using (var form = Open(new InstallerForm()))
             {
                 Assert.Equal(new[] { "3ds Max 2024", "3ds Max 2025" }, World.All(form).OfType<CheckBox>().Select(b => b.Text).Where(t => t.StartsWith("3ds Max")).ToArray());
                 Assert.Contains(World.All(form).OfType<TextBox>(), t => t.Text == World.Root("2025"));
@@ -38,7 +41,7 @@ namespace HWActionGroup.Tests
         {
             var root = World.Root("2024");
             File.WriteAllText(Path.Combine(root, "3dsmax.ini"), "[Directories]\r\nTemp=x\r\n[MAXScript]\r\nLoadStartupScripts=0\r\nOther=y\r\n");
-            using (var form = Open("2024"))
+            using (var form = Open(new InstallerForm(), "2024"))
             {
                 var seen = World.Answer(form, DialogResult.Yes);
                 Click(form, "安装");
@@ -68,7 +71,7 @@ namespace HWActionGroup.Tests
         public void UninstallWithoutKeepingTheDataLeavesNoBackup()
         {
             var root = World.Root("2025");
-            using (var form = Open("2025"))
+            using (var form = Open(new InstallerForm(), "2025"))
             {
                 World.Answer(form, DialogResult.Yes);
                 Click(form, "安装");
@@ -82,7 +85,7 @@ namespace HWActionGroup.Tests
         [Fact]
         public void TargetValidationStopsBeforeAnythingIsWritten()
         {
-            using (var form = Open())
+            using (var form = Open(new InstallerForm()))
             {
                 var seen = World.Answer(form, DialogResult.No);
                 Click(form, "安装");
@@ -105,9 +108,40 @@ namespace HWActionGroup.Tests
         }
 
         [Fact]
+        public void AnExtrasEntryOutsideItsFolderStopsTheInstall()
+        {
+            // The same installer with its extras archive swapped for one whose entry climbs out
+            // with "../", which the install resolves like "..\" on Windows.
+            var crafted = Path.Combine(World.Home, "crafted-" + Guid.NewGuid().ToString("N") + ".exe");
+            using (var zip = new MemoryStream())
+            {
+                using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+                using (var writer = new StreamWriter(archive.CreateEntry("../escaped.txt").Open())) writer.Write("x");
+                using (var module = ModuleDefinition.ReadModule(typeof(InstallerForm).Assembly.Location))
+                {
+                    var resources = module.Resources;
+                    resources[resources.IndexOf(resources.First(r => r.Name == "HW.ExtraPlugins"))] = new EmbeddedResource("HW.ExtraPlugins", ManifestResourceAttributes.Public, zip.ToArray());
+                    module.Assembly.Name.Name = Path.GetFileNameWithoutExtension(crafted);
+                    module.Write(crafted);
+                }
+            }
+            var root = Path.Combine(World.Home, "crafted", "2025 - 64bit", "ENU");
+            Directory.CreateDirectory(root);
+            using (var form = Open((Form)Activator.CreateInstance(Assembly.LoadFile(crafted).GetType(typeof(InstallerForm).FullName)), "2025"))
+            {
+                World.All(form).OfType<TextBox>().First(t => t.Text == World.Root("2025")).Text = root;
+                var seen = World.Answer(form, DialogResult.OK);
+                Click(form, "安装");
+                Assert.Single(seen);
+                Assert.False(File.Exists(Path.Combine(root, "scripts", "HWActionGroup", "escaped.txt")));
+                Assert.False(File.Exists(Path.Combine(root, "scripts", "HWActionGroup", "HWActionGroup_InstalledVersion.txt")));
+            }
+        }
+
+        [Fact]
         public void BrowseFillsTheRowAndChecksIt()
         {
-            using (var form = Open())
+            using (var form = Open(new InstallerForm()))
             {
                 World.Answer(form, DialogResult.OK);
                 var browse = World.All(form).OfType<Button>().First(b => (string)b.Tag == "2025");

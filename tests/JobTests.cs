@@ -23,6 +23,8 @@ namespace HWActionGroup.Tests
         internal static readonly string Home = Path.Combine(Path.GetTempPath(), "hw-tests-" + Guid.NewGuid().ToString("N"));
         internal static readonly string MaxRoot = Path.Combine(Home, "Autodesk", "3dsMax");
         internal static readonly string Releases = Path.Combine(Home, "releases");
+        internal static readonly string BaseUrl;
+        private static readonly int Port;
         private static Process server;
 
         static World()
@@ -33,17 +35,57 @@ namespace HWActionGroup.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            Environment.SetEnvironmentVariable("HW_UPDATE_BASE_URL", "http://127.0.0.1:" + port + "/");
-            var script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "update-server", "server.py"));
-            server = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" " + port + " \"" + Releases + "\"") { UseShellExecute = false });
+            BaseUrl = "http://127.0.0.1:" + Port + "/";
+            Environment.SetEnvironmentVariable("HW_UPDATE_BASE_URL", BaseUrl);
             // The xunit console runs the tests in their own AppDomain, which is unloaded at the end.
             AppDomain.CurrentDomain.DomainUnload += delegate { try { server.Kill(); } catch (InvalidOperationException) { } };
+            StartServer();
+        }
+
+        private static void StartServer()
+        {
+            var script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "update-server", "server.py"));
+            server = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" " + Port + " \"" + Releases + "\"") { UseShellExecute = false });
             for (var i = 0; i < 50; i++)
             {
-                try { using (new TcpClient("127.0.0.1", port)) return; }
+                try { using (new TcpClient("127.0.0.1", Port)) return; }
                 catch (SocketException) { System.Threading.Thread.Sleep(100); }
+            }
+        }
+
+        /// <summary>
+        /// Stops the stand-in server and answers the next request on its port with the given raw
+        /// response while <paramref name="during"/> runs, for responses the stand-in never gives.
+        /// </summary>
+        internal static void Respond(string head, byte[] body, Action during)
+        {
+            server.Kill();
+            server.WaitForExit();
+            var listener = new TcpListener(IPAddress.Loopback, Port);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            listener.Start();
+            listener.BeginAcceptTcpClient(result =>
+            {
+                try
+                {
+                    using (var client = listener.EndAcceptTcpClient(result))
+                    using (var stream = client.GetStream())
+                    {
+                        stream.Read(new byte[8192], 0, 8192);
+                        var bytes = System.Text.Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n" + head + "\r\n\r\n").Concat(body).ToArray();
+                        stream.Write(bytes, 0, bytes.Length);
+                    }
+                }
+                catch (ObjectDisposedException) { }
+                catch (IOException) { }
+            }, null);
+            try { during(); }
+            finally
+            {
+                listener.Stop();
+                StartServer();
             }
         }
 
