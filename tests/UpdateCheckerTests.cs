@@ -108,6 +108,7 @@ namespace HWActionGroup.Tests
             World.Main();
             Assert.Equal("会玩动作组 · 更新", seen.Single());
         }
+
         private static string Manifest(string version, string download, string packageUrl, string hash, long packageSize)
         {
             return "{\"version\":\"" + version + "\",\"downloadUrl\":\"" + download + "\",\"sha256\":\"" + hash + "\",\"sizeBytes\":5" +
@@ -135,15 +136,15 @@ namespace HWActionGroup.Tests
         public void FeedRefusesAnotherContentTypeAndAnOversizeManifest()
         {
             var json = Encoding.UTF8.GetBytes(Manifest("1.85", Url("setup.exe"), null, new string('a', 64), 5));
+            Func<UpdateRelease> read = () => UpdateFeed.ReadLatestAsync().GetAwaiter().GetResult();
+            Func<string> refused = () => Assert.Throws<InvalidDataException>(read).Message;
             UpdateRelease release = null;
-            World.Respond("Content-Type: application/json; charset=utf-8", json, () => release = UpdateFeed.ReadLatestAsync().GetAwaiter().GetResult());
+            World.Respond("Content-Type: application/json; charset=utf-8", json, () => release = read());
             Assert.Equal("1.85", release.VersionText);
-            World.Respond("Content-Type: text/html", json, () => Assert.Throws<InvalidDataException>(() => UpdateFeed.ReadLatestAsync().GetAwaiter().GetResult()));
-            World.Respond("Content-Type: application/json\r\nContent-Length: 16385", json, () =>
-                Assert.Equal("版本清单过大。", Assert.Throws<InvalidDataException>(() => UpdateFeed.ReadLatestAsync().GetAwaiter().GetResult()).Message));
+            World.Respond("Content-Type: text/html", json, () => refused());
+            World.Respond("Content-Type: application/json\r\nContent-Length: 16385", json, () => Assert.Equal("版本清单过大。", refused()));
             var padded = json.Concat(Enumerable.Repeat((byte)' ', 16 * 1024)).ToArray();
-            World.Respond("Content-Type: application/json", padded, () =>
-                Assert.Equal("版本清单过大。", Assert.Throws<InvalidDataException>(() => UpdateFeed.ReadLatestAsync().GetAwaiter().GetResult()).Message));
+            World.Respond("Content-Type: application/json", padded, () => Assert.Equal("版本清单过大。", refused()));
         }
 
         [Fact]
