@@ -75,10 +75,18 @@ namespace HWActionGroup.Tests
             {
                 World.Answer(form, DialogResult.Yes);
                 Click(form, "安装");
+                var data = Path.Combine(root, "scripts", "HWActionGroup", "SkinBoneTools_Data.txt");
+                var seeded = File.ReadAllText(data);
+                // A backup kept by an earlier uninstall must not come back once the data is dropped.
+                File.WriteAllText(data, "old");
+                Click(form, "卸载");
+                Click(form, "安装");
                 World.Find<CheckBox>(form, "卸载时保留").Checked = false;
                 Click(form, "卸载");
                 Assert.False(File.Exists(Path.Combine(root, "HWActionGroup_UserData", "SkinBoneTools_Data.txt")));
                 Assert.False(Directory.Exists(Path.Combine(root, "scripts", "HWActionGroup")));
+                Click(form, "安装");
+                Assert.Equal(seeded, File.ReadAllText(data));
             }
         }
 

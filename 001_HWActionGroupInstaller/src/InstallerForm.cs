@@ -672,14 +672,16 @@ namespace HWActionGroupInstaller
             var customFile = Path.Combine(scriptsDir, "会玩动作组_自定义工具.ini");
 
             // The backup folder sits outside the scripts folder, so it survives the delete below
-            // and InstallToRoot can find it later.
+            // and InstallToRoot can find it later. When the data is dropped, an older backup goes
+            // too, so a later install does not bring it back.
+            var backupDir = Path.Combine(maxRoot, "HWActionGroup_UserData");
             if (preserveDataBox.Checked)
             {
-                var backupDir = Path.Combine(maxRoot, "HWActionGroup_UserData");
                 Directory.CreateDirectory(backupDir);
                 if (File.Exists(dataFile)) File.Copy(dataFile, Path.Combine(backupDir, "SkinBoneTools_Data.txt"), true);
                 if (File.Exists(customFile)) File.Copy(customFile, Path.Combine(backupDir, "会玩动作组_自定义工具.ini"), true);
             }
+            else if (Directory.Exists(backupDir)) Directory.Delete(backupDir, true);
 
             // The recursive delete also removes the extras, the update checker, the version file
             // and any user data that was not backed up.
