@@ -171,15 +171,15 @@ namespace HWActionGroupInstaller
             // SortedSet removes a version found by more than one source and keeps the result in
             // ascending order.
             var versions = new SortedSet<int>();
-            var roaming = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Autodesk", "3dsMax");
-            if (Directory.Exists(roaming))
+            var userMaxRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Autodesk", "3dsMax");
+            if (Directory.Exists(userMaxRoot))
             {
-                foreach (var directory in Directory.GetDirectories(roaming))
+                foreach (var directory in Directory.GetDirectories(userMaxRoot))
                 {
                     var leaf = Path.GetFileName(directory);
                     int value;
-                    if ((leaf.Length >= 4 && int.TryParse(leaf.Substring(0, 4), out value) && value >= 2020 && Directory.Exists(Path.Combine(directory, "CHS"))) ||
-                        (leaf.Length >= 4 && int.TryParse(leaf.Substring(0, 4), out value) && value >= 2020 && Directory.Exists(Path.Combine(directory, "ENU"))))
+                    if (leaf.Length >= 4 && int.TryParse(leaf.Substring(0, 4), out value) && value >= 2020 &&
+                        (Directory.Exists(Path.Combine(directory, "CHS")) || Directory.Exists(Path.Combine(directory, "ENU"))))
                         versions.Add(value);
                 }
             }
@@ -205,17 +205,17 @@ namespace HWActionGroupInstaller
                     foreach (var name in root.GetSubKeyNames())
                     {
                         var parsed = name.Split('.')[0];
-                        int releaseYear;
+                        int releaseNumber;
                         // Registry subkeys are named by internal release number, not by year. The
                         // part before the first dot is taken and 1998 is added, so "22.0" gives 22
                         // + 1998 = 2020, which is why 22 is the lower bound.
-                        if (int.TryParse(parsed, out releaseYear) && releaseYear >= 22)
+                        if (int.TryParse(parsed, out releaseNumber) && releaseNumber >= 22)
                         {
                             using (var key = root.OpenSubKey(name))
                             {
                                 var installDir = key == null ? null : key.GetValue("Installdir") as string;
                                 if (!string.IsNullOrEmpty(installDir) && File.Exists(Path.Combine(installDir, "3dsmax.exe")))
-                                    versions.Add(releaseYear + 1998);
+                                    versions.Add(releaseNumber + 1998);
                             }
                         }
                     }
@@ -234,8 +234,8 @@ namespace HWActionGroupInstaller
         /// </summary>
         private static string FindDefaultMaxRoot(string version)
         {
-            var roaming = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            var editionRoot = Path.Combine(roaming, "Autodesk", "3dsMax", version + " - 64bit");
+            var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var editionRoot = Path.Combine(localAppData, "Autodesk", "3dsMax", version + " - 64bit");
             var chs = Path.Combine(editionRoot, "CHS");
             if (Directory.Exists(chs)) return chs;
             var enu = Path.Combine(editionRoot, "ENU");
@@ -553,8 +553,8 @@ namespace HWActionGroupInstaller
                     // to it.
                     if (string.Equals(Path.GetExtension(destination), ".mse", StringComparison.OrdinalIgnoreCase))
                     {
-                        var pythonSource = Path.ChangeExtension(destination, ".ms");
-                        if (File.Exists(pythonSource)) File.Delete(pythonSource);
+                        var plainScript = Path.ChangeExtension(destination, ".ms");
+                        if (File.Exists(plainScript)) File.Delete(plainScript);
                     }
                     Directory.CreateDirectory(Path.GetDirectoryName(destination));
                     using (var input = entry.Open())
