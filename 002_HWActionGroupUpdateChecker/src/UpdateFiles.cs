@@ -65,13 +65,11 @@ namespace HWActionGroupUpdateChecker
         internal static string GetInstalledVersion(string installDirectory)
         {
             var root = GetInstallRoot(installDirectory);
-            string result;
             using (OpenUpdateLock(root))
             {
                 RecoverInterruptedUpdate(root);
-                result = ReadInstalledVersion(root);
+                return ReadInstalledVersion(root);
             }
-            return result;
         }
 
         /// <summary>
@@ -85,7 +83,7 @@ namespace HWActionGroupUpdateChecker
         {
             var newVersion = ParseVersion(versionText);
             var root = GetInstallRoot(installDirectory);
-            using (var lockStream = OpenUpdateLock(root))
+            using (OpenUpdateLock(root))
             {
                 RecoverInterruptedUpdate(root);
                 var currentVersion = ParseVersion(ReadInstalledVersion(root));
@@ -180,7 +178,7 @@ namespace HWActionGroupUpdateChecker
         private static FileStream OpenUpdateLock(string root)
         {
             var path = Path.Combine(root, LockName);
-            var exists = HasPlainItem(path, false);
+            HasPlainItem(path, false);
             try
             {
                 return new FileStream(
@@ -257,12 +255,12 @@ namespace HWActionGroupUpdateChecker
                     }
                     var entry = archive.Entries[0];
                     // The upper 16 bits of ExternalAttributes are masked with 61440; the result
-                    // must be 0 or 32768. The entry is also rejected if any bit of 0x410 is set in
-                    // the low attributes.
+                    // must be 0 or 32768. The entry is also rejected if the low attributes mark a
+                    // directory or a reparse point.
                     var unixMode = entry.ExternalAttributes >> 16;
                     var fileMode = unixMode & 61440;
                     if (entry.FullName != MainName || entry.Length <= 0 ||
-                        entry.Length > MaxZipBytes || (entry.ExternalAttributes & 0x410) != 0 ||
+                        entry.Length > MaxZipBytes || (entry.ExternalAttributes & (int)(FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0 ||
                         (fileMode != 0 && fileMode != 32768))
                     {
                         throw new InvalidDataException("插件更新包中的主脚本名称、属性或大小无效。");
